@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using RtmsTemplateMgr.NamingConventionMappings;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -18,7 +17,9 @@ namespace RtmsTemplateMgr
     /// </summary>
     public static class AppState
     {
-        public static MainWindow m_MainWindow;
+        // Held as object so that AppState loads where WPF is absent (the tests, under Mono).
+        private static object _MainWindow;
+        public static MainWindow m_MainWindow { get => (MainWindow)_MainWindow; set => _MainWindow = value; }
 
         public static int m_CloudTemplateCount = 0;
 
@@ -95,6 +96,21 @@ namespace RtmsTemplateMgr
             } catch {
             }
             return Num;
+        }
+
+        /// <summary>
+        /// Reads the folders and the connection string from HKCU; an absent value keeps its
+        /// default.
+        /// </summary>
+        public static void LoadSettings()
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dalleno\RTMSTemplateMgr")) {
+                if (key == null)
+                    return;
+                LocalTemplateFolderPath = key.GetValue("LocalTemplateFolderPath", LocalTemplateFolderPath) as string;
+                RaldaVoExeFolderPath = key.GetValue("RaldaVoExeFolderPath", RaldaVoExeFolderPath) as string;
+                m_DbConnectionStr = key.GetValue("DbConnectionStr", m_DbConnectionStr) as string;
+            }
         }
 
         public static bool OpenDb(string User, string password)
