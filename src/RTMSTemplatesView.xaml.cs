@@ -240,13 +240,13 @@ namespace RtmsTemplateMgr
 		}
 
 		/// <summary>
-		/// "Newer" here means any local file whose date differs from the cloud date, not only later
-		/// ones. Rows without a local file are excluded.
+		/// Local files that are later than their cloud copy, or not in the cloud. Rows without a
+		/// local file are excluded.
 		/// </summary>
 		private void SetCloudFromNewer()
 		{
 			// Get the list of local files that need to be ammended to the cloud
-			List<TemplateTable> UpdateList = m_TemplateView.Where(x => x.m_LocalModDate != DateTime.MinValue && !x.IsDateEqual()).ToList();
+			List<TemplateTable> UpdateList = m_TemplateView.Where(x => x.m_LocalModDate != DateTime.MinValue && !x.IsDateEqual() && !x.IsCloudNewer()).ToList();
 			SetCloudFromList(UpdateList);
 		}
 
@@ -588,7 +588,7 @@ namespace RtmsTemplateMgr
 			if (EnumCheck.Count == 1)
 			{
 				string FilePath = EnumCheck[0].m_FilePath;
-				if (string.IsNullOrWhiteSpace(FilePath))
+				if (EnumCheck[0].m_LocalModDate == DateTime.MinValue)
 				{
 					System.Windows.MessageBox.Show("Download the template before opening in RTMS.");
 					return;
@@ -647,7 +647,7 @@ namespace RtmsTemplateMgr
 						}
 					}
 				}
-                if (lTooNewTemplate && !bIsChecked)
+                if (lTooNewTemplate && bIsChecked)
                 {
                     MessageBox.Show("This template is too new for your version of RTMS.\nPlease update your RaldaVo/RTMS.");
                 }
