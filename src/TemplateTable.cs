@@ -45,7 +45,11 @@ namespace RtmsTemplateMgr
         /// </summary>
         public DateTime m_LocalModDate
         {
-            get => File.Exists(LocalFile()) ? File.GetLastWriteTime(LocalFile()) : DateTime.MinValue;
+            get
+            {
+                FileInfo fi = new FileInfo(LocalFile());
+                return fi.Exists ? fi.LastWriteTime : DateTime.MinValue;
+            }
         }
         public string m_Size { get; set; } = "";
         public string m_LocalSize { get; set; } = "";
