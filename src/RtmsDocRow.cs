@@ -86,7 +86,7 @@ namespace RtmsTemplateMgr
             cmd.Parameters.Add("@Language", SqlDbType.Char, 20).Value = (object?)m_Language ?? DBNull.Value;
             cmd.Parameters.Add("@Description", SqlDbType.NVarChar, -1).Value = (object?)m_Description ?? DBNull.Value;
 
-            cmd.Parameters.Add("@DocData", SqlDbType.VarBinary, m_DocData.Length).Value = (object?)m_DocData ?? DBNull.Value;
+            cmd.Parameters.Add("@DocData", SqlDbType.VarBinary, m_DocData?.Length ?? -1).Value = (object?)m_DocData ?? DBNull.Value;
             cmd.Parameters.Add("@Size", SqlDbType.BigInt).Value = m_LocalSize;
             try
             {
@@ -119,7 +119,7 @@ namespace RtmsTemplateMgr
             cmd.Parameters.Add("@Name", SqlDbType.Char, 80).Value = (object?)m_Name ?? DBNull.Value; ;
             cmd.Parameters.Add("@Language", SqlDbType.Char, 20).Value = (object?)m_Language ?? DBNull.Value;
             cmd.Parameters.Add("@Description", SqlDbType.NVarChar, -1).Value = (object?)m_Description ?? DBNull.Value;
-            cmd.Parameters.Add("@DocData", SqlDbType.VarBinary, m_DocData.Length).Value = (object?)m_DocData ?? DBNull.Value;
+            cmd.Parameters.Add("@DocData", SqlDbType.VarBinary, m_DocData?.Length ?? -1).Value = (object?)m_DocData ?? DBNull.Value;
             cmd.Parameters.Add("@Size", SqlDbType.BigInt).Value = m_LocalSize;
 
             cmd.CommandTimeout = 100;
@@ -127,6 +127,7 @@ namespace RtmsTemplateMgr
             {
                 cmd.ExecuteNonQuery();
                 m_Size = m_LocalSize;
+                bStatus = true;
             }
             catch (SqlException s)
             {
@@ -146,26 +147,31 @@ namespace RtmsTemplateMgr
 
             byte[]? data;
             string destFile = "";
-            while (sqlRead.Read())
+            try
             {
-                long len = sqlRead.GetBytes(0, 0, null, 0, int.MaxValue);
-                data = new byte[len];
-                sqlRead.GetBytes(0, 0, data, 0, data.Length);
-
-                destFile = AppState.m_RtmsDocsDir + m_FilePath;
-
-                CreateDirectory(destFile);
-
-                using (FileStream fs = new FileStream(destFile, FileMode.Create, FileAccess.Write))
+                while (sqlRead.Read())
                 {
-                    fs.Write(data, 0, data.Length);
+                    long len = sqlRead.GetBytes(0, 0, null, 0, int.MaxValue);
+                    data = new byte[len];
+                    sqlRead.GetBytes(0, 0, data, 0, data.Length);
+
+                    destFile = AppState.m_RtmsDocsDir + m_FilePath;
+
+                    CreateDirectory(destFile);
+
+                    using (FileStream fs = new FileStream(destFile, FileMode.Create, FileAccess.Write))
+                    {
+                        fs.Write(data, 0, data.Length);
+                    }
                 }
+
+                if (destFile != "")
+                    m_LocalSize = m_Size;
             }
-
-            if (destFile != "")
-                m_LocalSize = m_Size;
-
-            sqlRead.Close();
+            finally
+            {
+                sqlRead.Close();
+            }
         }
 
         internal void DeleteFromCloud()
