@@ -205,8 +205,8 @@ namespace RtmsTemplateMgr
         private void SetCloudFromList(List<RTMSDocRow> TempList)
         {
             WaitCursor(true);
-            // An exception ends the loop at that document, so later documents are skipped. The
-            // wait cursor is still restored after the catch.
+            // An exception ends the loop at that document and is shown; later documents are
+            // skipped. The wait cursor is still restored after the catch.
             try
             {
                 foreach (RTMSDocRow doc in TempList)
@@ -223,8 +223,12 @@ namespace RtmsTemplateMgr
                 SetStatus("");
                 Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + ex.Message);
+                SetStatus("");
+            }
             WaitCursor(false);
         }
 
@@ -251,8 +255,12 @@ namespace RtmsTemplateMgr
                     Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + ex.Message);
+                SetStatus("");
+            }
             WaitCursor(false);
         }
 
@@ -361,8 +369,12 @@ namespace RtmsTemplateMgr
                 Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
                 SetStatus("");
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + ex.Message);
+                SetStatus("");
+            }
             WaitCursor(false);
         }
 

@@ -252,7 +252,8 @@ namespace RtmsTemplateMgr
 
 		/// <summary>
 		/// Runs on a worker task, so all UI work goes through the dispatcher. Any exception ends
-		/// the batch at that item; later items are not sent, and the cursor is still reset.
+		/// the batch at that item and is shown; later items are not sent, and the cursor is still
+		/// reset.
 		/// </summary>
 		private void SetCloudFromList(List<TemplateTable> TempList)
 		{
@@ -274,8 +275,11 @@ namespace RtmsTemplateMgr
 				SetStatus("");
 				Status.Dispatcher.Invoke(UpdateGrid);
 			}
-			catch
+			catch (Exception e)
 			{
+				Logger.Log(e.ToString());
+				MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + e.Message);
+				SetStatus("");
 			}
 			WaitCursor(false);
 		}
@@ -305,8 +309,11 @@ namespace RtmsTemplateMgr
 					Status.Dispatcher.Invoke(UpdateGrid);
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				Logger.Log(e.ToString());
+				MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + e.Message);
+				SetStatus("");
 			}
 			WaitCursor(false);
 		}
@@ -408,8 +415,11 @@ namespace RtmsTemplateMgr
 				Status.Dispatcher.Invoke(UpdateGrid);
 				SetStatus("");
 			}
-			catch
+			catch (Exception e)
 			{
+				Logger.Log(e.ToString());
+				MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + e.Message);
+				SetStatus("");
 			}
 			WaitCursor(false);
 		}

@@ -129,7 +129,12 @@ namespace RtmsTemplateMgr
                 }
                 this.Status.Dispatcher.Invoke(() => { SetStatus(""); LoadData(); UpdateGrid(); });
             }
-            catch { };
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + ex.Message);
+                SetStatus("");
+            }
             WaitCursor(false);
         }
         private void DeleteCloudFromList(List<RTMSLinksRow> TempList)
@@ -145,7 +150,12 @@ namespace RtmsTemplateMgr
                 }
                 this.Status.Dispatcher.Invoke(() => { SetStatus(""); LoadData(); UpdateGrid(); });
             }
-            catch { };
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                MessageBox.Show("ERROR: " + m_StatusText + " failed.\n\n" + ex.Message);
+                SetStatus("");
+            }
             WaitCursor(false);
         }
         public void ShowWriteControls(bool bFlag = true)
