@@ -181,25 +181,31 @@ namespace RtmsTemplateMgr
             // SequentialAccess requires the columns to be read strictly in the order 0 to 4;
             // reading one out of order or twice throws.
             SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SequentialAccess);
-            while (reader.Read())
+            try
             {
-                RTMSDocRow r = new RTMSDocRow();
+                while (reader.Read())
+                {
+                    RTMSDocRow r = new RTMSDocRow();
 
-                r.m_FilePath = reader.GetString(0).Trim();
-                r.m_Name = reader.GetString(1).Trim();
-                r.m_Language = reader.GetString(2).Trim();
-                r.m_Description = reader.GetString(3).Trim();
-                r.m_Size = reader.GetInt64(4);
-                // The folder is the key minus its file name. For example, "Forms\Cable.docx" with
-                // name "Cable.docx" gives "Forms", and a root-level "Cable.docx" is handled by the
-                // second Replace and gives "".
-                r.m_Path = r.m_FilePath.Replace("\\" + r.m_Name, "");
-                r.m_Path = r.m_Path.Replace(r.m_Name, "");
+                    r.m_FilePath = reader.GetString(0).Trim();
+                    r.m_Name = reader.GetString(1).Trim();
+                    r.m_Language = reader.GetString(2).Trim();
+                    r.m_Description = reader.GetString(3).Trim();
+                    r.m_Size = reader.GetInt64(4);
+                    // The folder is the key minus its file name. For example, "Forms\Cable.docx" with
+                    // name "Cable.docx" gives "Forms", and a root-level "Cable.docx" is handled by the
+                    // second Replace and gives "".
+                    r.m_Path = r.m_FilePath.Replace("\\" + r.m_Name, "");
+                    r.m_Path = r.m_Path.Replace(r.m_Name, "");
 
-                m_DocTableRows.Add(r);
-                m_CloudDocCount++;
+                    m_DocTableRows.Add(r);
+                    m_CloudDocCount++;
+                }
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
         }
 
         private void SetCloudFromList(List<RTMSDocRow> TempList)

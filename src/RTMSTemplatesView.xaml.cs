@@ -218,24 +218,30 @@ namespace RtmsTemplateMgr
 			// lower index after a higher one throws. Columns 0 to 4 use GetString or GetDateTime,
 			// which throw on NULL. Columns 5 and 6 use "as string", so a NULL there becomes null.
 			SqlDataReader Reader = command.ExecuteReader(CommandBehavior.SequentialAccess);
-			while (Reader.Read())
+			try
 			{
-				TemplateTable TempRow = new TemplateTable();
-				TempRow.m_FilePath = Reader.GetString(0).Trim();
-				TempRow.m_Name = Reader.GetString(1).Trim();
-				TempRow.m_ModDate = Reader.GetDateTime(2);
-				TempRow.m_Size = Reader.GetString(3);
-				TempRow.m_MinRtmsCloud = Reader.GetString(4);
-				// The folder part is the file path with "\Name" removed, e.g. "ABB\REF615" with
-				// name "REF615" gives "ABB". Every occurrence of "\Name" is removed, not only the
-				// trailing one.
-				TempRow.m_Path = TempRow.m_FilePath.Replace('\\' + TempRow.m_Name, "");
-				TempRow.m_ChangeLog = Reader[5] as string;
-				TempRow.m_PdfLocation = Reader[6] as string;
-				m_TemplateView.Add(TempRow);
-				m_CloudTemplateCount++;
+				while (Reader.Read())
+				{
+					TemplateTable TempRow = new TemplateTable();
+					TempRow.m_FilePath = Reader.GetString(0).Trim();
+					TempRow.m_Name = Reader.GetString(1).Trim();
+					TempRow.m_ModDate = Reader.GetDateTime(2);
+					TempRow.m_Size = Reader.GetString(3);
+					TempRow.m_MinRtmsCloud = Reader.GetString(4);
+					// The folder part is the file path with "\Name" removed, e.g. "ABB\REF615" with
+					// name "REF615" gives "ABB". Every occurrence of "\Name" is removed, not only the
+					// trailing one.
+					TempRow.m_Path = TempRow.m_FilePath.Replace('\\' + TempRow.m_Name, "");
+					TempRow.m_ChangeLog = Reader[5] as string;
+					TempRow.m_PdfLocation = Reader[6] as string;
+					m_TemplateView.Add(TempRow);
+					m_CloudTemplateCount++;
+				}
 			}
-			Reader.Close();
+			finally
+			{
+				Reader.Close();
+			}
 
 		}
 

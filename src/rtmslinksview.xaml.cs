@@ -92,26 +92,32 @@ namespace RtmsTemplateMgr
                 return;
             SqlCommand cmd = new SqlCommand(@"SELECT LinkGuid,Name,Link,Description,SortData,Path FROM RtmsLinks order by SortData,Name", AppState.m_DbConnection);
             SqlDataReader sqlRead = cmd.ExecuteReader(CommandBehavior.SequentialAccess);
-            while (sqlRead.Read())
+            try
             {
-                RTMSLinksRow row = new RTMSLinksRow();
-                row.m_LinkGuid = sqlRead.GetString(0).Trim();
-                row.m_Name = sqlRead.GetString(1).Trim();
-                row.m_Link = sqlRead.GetString(2).Trim();
-                row.m_Description = sqlRead.GetString(3).Trim();
+                while (sqlRead.Read())
+                {
+                    RTMSLinksRow row = new RTMSLinksRow();
+                    row.m_LinkGuid = sqlRead.GetString(0).Trim();
+                    row.m_Name = sqlRead.GetString(1).Trim();
+                    row.m_Link = sqlRead.GetString(2).Trim();
+                    row.m_Description = sqlRead.GetString(3).Trim();
 
-                row.m_SortData = sqlRead[4] as string;
-                if (row.m_SortData != null)
-                    row.m_SortData = row.m_SortData.Trim();
+                    row.m_SortData = sqlRead[4] as string;
+                    if (row.m_SortData != null)
+                        row.m_SortData = row.m_SortData.Trim();
 
-                row.m_Path = sqlRead[5] as string;
-                if (row.m_Path != null)
-                    row.m_Path = row.m_Path.Trim();
+                    row.m_Path = sqlRead[5] as string;
+                    if (row.m_Path != null)
+                        row.m_Path = row.m_Path.Trim();
 
-                m_LinkTableRows.Add(row);
-                m_CloudLinkCount++;
+                    m_LinkTableRows.Add(row);
+                    m_CloudLinkCount++;
+                }
             }
-            sqlRead.Close();
+            finally
+            {
+                sqlRead.Close();
+            }
         }
         private void SetCloudFromList(List<RTMSLinksRow> TempList)
         {
