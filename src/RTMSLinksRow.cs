@@ -157,6 +157,7 @@ namespace RtmsTemplateMgr
             try
             {
                 cmd.ExecuteNonQuery();
+                status = true;
             }
             catch (SqlException sqlEx)
             {

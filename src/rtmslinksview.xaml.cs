@@ -195,16 +195,16 @@ namespace RtmsTemplateMgr
                 int sort = 0;
                 if (!string.IsNullOrWhiteSpace(y.m_SortData) && !string.IsNullOrWhiteSpace(x.m_SortData))
                     sort = x.m_SortData.CompareTo(y.m_SortData);
-                else if (string.IsNullOrEmpty(y.m_SortData))
+                else if (string.IsNullOrEmpty(y.m_SortData) && !string.IsNullOrEmpty(x.m_SortData))
                     sort = -1;
-                else if (string.IsNullOrEmpty(x.m_SortData))
+                else if (string.IsNullOrEmpty(x.m_SortData) && !string.IsNullOrEmpty(y.m_SortData))
                     sort = +1;
 
                 if (sort == 0)
                     sort = x.m_Name.CompareTo(y.m_Name);
-                if (string.IsNullOrWhiteSpace(x.m_Name))
+                if (string.IsNullOrWhiteSpace(x.m_Name) && !string.IsNullOrWhiteSpace(y.m_Name))
                     sort = 1;
-                if (string.IsNullOrWhiteSpace(y.m_Name))
+                if (string.IsNullOrWhiteSpace(y.m_Name) && !string.IsNullOrWhiteSpace(x.m_Name))
                     sort = -1;
 
                 return sort;
