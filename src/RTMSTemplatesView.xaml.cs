@@ -689,6 +689,8 @@ namespace RtmsTemplateMgr
 
 				if ((bool)dlg.ShowDialog())
 				{
+					// Each field is quoted, so a comma in a name, folder or date stays inside its column.
+					Func<string, string> Quote = s => "\"" + s?.Replace("\"", "\"\"") + "\"";
 					dataOut = "MFR,Relay Model,Cloud Mod Date,Cloud Min RTMS,Cloud PDF?" + System.Environment.NewLine;
 					for (int itmr = 0; itmr < m_TemplateView.Count; itmr++)
 					{
@@ -697,7 +699,7 @@ namespace RtmsTemplateMgr
 						string tmpDate = m_TemplateView[itmr].m_ModDate.ToString();
 						string tmpMinRTMSCloud = m_TemplateView[itmr].m_MinRtmsCloud;
                         string tmpPDF = string.IsNullOrWhiteSpace(m_TemplateView[itmr].m_PdfLocation) ? "No" : "Yes";
-						dataOut += tmpMFR + ',' + tmpModel + ',' + tmpDate + ',' + tmpMinRTMSCloud + ',' + tmpPDF + System.Environment.NewLine;
+						dataOut += Quote(tmpMFR) + ',' + Quote(tmpModel) + ',' + Quote(tmpDate) + ',' + Quote(tmpMinRTMSCloud) + ',' + tmpPDF + System.Environment.NewLine;
 					}
 					System.IO.File.WriteAllText(dlg.FileName, dataOut);
 				}
