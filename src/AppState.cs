@@ -168,13 +168,12 @@ namespace RtmsTemplateMgr
                 // Throws if the install folder is absent. Picks the subfolder whose RaldaVo.exe
                 // is newest, skipping "Trunk" folders; stays null if none qualifies.
                 List<string> AllPwrDBRtmsDirs = Directory.GetDirectories(Environment.GetFolderPath(
-                Environment.SpecialFolder.ProgramFilesX86).ToString() + @"\RaldaVo Inc", "*.*").ToList<string>();
+                Environment.SpecialFolder.ProgramFilesX86) + @"\RaldaVo Inc", "*.*").ToList<string>();
 
                 DateTime PwrDBTime = DateTime.MinValue;
                 foreach (string item in AllPwrDBRtmsDirs) {
-                    string Path = item;
-                    Logger.Log("item = " + Path);
-                    var LatestPwrDBTime = File.GetCreationTime(Path + @"\RaldaVo.exe");
+                    Logger.Log("item = " + item);
+                    var LatestPwrDBTime = File.GetCreationTime(item + @"\RaldaVo.exe");
                     if (LatestPwrDBTime > PwrDBTime && !item.Contains("Trunk")) {
                         PwrDBTime = LatestPwrDBTime;
                         RaldaVoExeFolderPath_l = item;
@@ -193,7 +192,7 @@ namespace RtmsTemplateMgr
             m_PdbRev = pwrdbInfo.Rev;
 
             if (string.IsNullOrWhiteSpace(AppState.LocalTemplateFolderPath)) {
-                var BaseAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString();
+                var BaseAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 m_TemplateDir = BaseAppDataPath + @"\RaldaVo." + m_PdbRev + @"\RtmsTemplates\";
                 m_RtmsDocsDir = BaseAppDataPath + @"\RaldaVo." + m_PdbRev + @"\RtmsDocs\";
             } else {

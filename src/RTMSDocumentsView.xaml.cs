@@ -159,8 +159,7 @@ namespace RtmsTemplateMgr
 
         public void ShowWriteControls(bool bFlag = true)
         {
-            Visibility flag = bFlag ? Visibility.Visible : Visibility.Collapsed;
-            UpdateCloudVisibility = flag;
+            UpdateCloudVisibility = bFlag ? Visibility.Visible : Visibility.Collapsed;
             // This flag also governs which rows may be checked in m_Check_Checked.
             AppState.m_bWritesEnabled = bFlag;
             m_DescriptionColumn.IsReadOnly = !bFlag;
@@ -224,10 +223,10 @@ namespace RtmsTemplateMgr
                     // document's data once it has been uploaded.
                     doc.m_DocData = null;
                     // This runs on a worker task, so grid updates are marshalled to the UI thread.
-                    Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                    Status.Dispatcher.Invoke(UpdateGrid);
                 }
                 SetStatus("");
-                Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                Status.Dispatcher.Invoke(UpdateGrid);
             }
             catch (Exception ex)
             {
@@ -241,10 +240,10 @@ namespace RtmsTemplateMgr
         protected void WaitCursor(bool flag)
         {
             // Dispatched because callers run on worker tasks as well as the UI thread.
-            App.Current.Dispatcher.Invoke(new System.Action(() =>
+            App.Current.Dispatcher.Invoke(() =>
             {
                 Mouse.OverrideCursor =  (flag) ? System.Windows.Input.Cursors.Wait : null;
-            }));
+            });
         }
 
         private void DeleteCloudFromList(List<RTMSDocRow> TempList)
@@ -256,9 +255,9 @@ namespace RtmsTemplateMgr
                 {
                     SetStatus("Deleting " + doc.m_Name + "...");
                     doc.DeleteFromCloud();
-                    Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                    Status.Dispatcher.Invoke(UpdateGrid);
                     SetStatus("");
-                    Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                    Status.Dispatcher.Invoke(UpdateGrid);
                 }
             }
             catch (Exception ex)
@@ -369,10 +368,10 @@ namespace RtmsTemplateMgr
 
                     doc.DownloadFromCloud();
 
-                    Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                    Status.Dispatcher.Invoke(UpdateGrid);
 
                 }
-                Status.Dispatcher.Invoke(new System.Action(UpdateGrid));
+                Status.Dispatcher.Invoke(UpdateGrid);
                 SetStatus("");
             }
             catch (Exception ex)
@@ -412,7 +411,7 @@ namespace RtmsTemplateMgr
             }
             else
             {
-                Status.Dispatcher.Invoke(new System.Action(UpdateUI));
+                Status.Dispatcher.Invoke(UpdateUI);
             }
         }
 

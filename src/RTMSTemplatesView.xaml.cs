@@ -84,11 +84,11 @@ namespace RtmsTemplateMgr
 		/// </summary>
 		protected void ShowChangeLog(object sender, RoutedEventArgs e)
 		{
-			Visual visual2 = sender as Visual;
-			while (visual2 != null)
+			Visual visual = sender as Visual;
+			while (visual != null)
 			{
 
-				if (visual2 is DataGridRow row)
+				if (visual is DataGridRow row)
 				{
 					if (row.DataContext is TemplateTable TempRow)
 					{
@@ -104,19 +104,19 @@ namespace RtmsTemplateMgr
 					}
 				}
 				
-				visual2 = (Visual)VisualTreeHelper.GetParent(visual2);
+				visual = (Visual)VisualTreeHelper.GetParent(visual);
 			}
 		}
 
 		protected void ShowReport(object sender, RoutedEventArgs e)
 		{
 
-			Visual visual2 = sender as Visual;
-			while (visual2 != null)
+			Visual visual = sender as Visual;
+			while (visual != null)
 			{
-				if (visual2 is DataGridRow)
+				if (visual is DataGridRow)
 				{
-					object item = ((DataGridRow)visual2).DataContext;
+					object item = ((DataGridRow)visual).DataContext;
 					if (item is TemplateTable TempRow) {
 						if (AppState.m_bWritesEnabled) {
 							string path = TempRow.m_PdfLocation;
@@ -127,7 +127,7 @@ namespace RtmsTemplateMgr
 							InputBox ib = new InputBox("URL:", "PDF Location", path);
 							// Cancelling the URL dialog leaves m_PdfLocation unchanged and skips
 							// the cloud update.
-							if (!(bool)ib.ShowDialog())
+							if (!ib.ShowDialog())
 								break;
 							if (MessageBox.Show("Test link?", "Test?", MessageBoxButton.YesNo) == MessageBoxResult.Yes ) {
 								try {
@@ -139,7 +139,7 @@ namespace RtmsTemplateMgr
 								}
 							}
 
-							TemplateTable tableRow = m_TemplateView.Find(x => x.m_FilePath == ((TemplateTable)item).m_FilePath);
+							TemplateTable tableRow = m_TemplateView.Find(x => x.m_FilePath == TempRow.m_FilePath);
 							if (tableRow != null) {
 								tableRow.m_PdfLocation = ib.GetUserText();
 								if (MessageBox.Show("Do you want to update the Cloud with this template?", "Update Cloud", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
@@ -163,7 +163,7 @@ namespace RtmsTemplateMgr
 						return;
 					}
 				}
-				visual2 = (Visual)VisualTreeHelper.GetParent(visual2);
+				visual = (Visual)VisualTreeHelper.GetParent(visual);
 			}
 		}
 
@@ -626,13 +626,13 @@ namespace RtmsTemplateMgr
         /// </summary>
         private void CheckBox_Column_Header_Checked(object sender, RoutedEventArgs e)
 		{
-            m_TemplateView.ForEach(x => x.m_Check = (bool)x.m_Visible ? true : x.m_Check);
+            m_TemplateView.ForEach(x => x.m_Check = x.m_Visible ? true : x.m_Check);
             UpdateGrid();
         }
 
         private void CheckBox_Column_Header_Unchecked(object sender, RoutedEventArgs e)
         {
-            m_TemplateView.ForEach(x => x.m_Check = (bool)x.m_Visible ? false : x.m_Check);
+            m_TemplateView.ForEach(x => x.m_Check = x.m_Visible ? false : x.m_Check);
             UpdateGrid();
         }
 
@@ -705,7 +705,7 @@ namespace RtmsTemplateMgr
 				}
 			}
 			catch(Exception ex) {
-                Logger.Log(ex.Message.ToString());
+                Logger.Log(ex.Message);
                 MessageBox.Show("An error occured while trying to export the list." + System.Environment.NewLine + "Make sure that the selected file is not open in" + System.Environment.NewLine + "another application and is not set to \"Read Only\"");
 			}			
 		}

@@ -116,7 +116,7 @@ namespace RtmsTemplateMgr
         WHERE FilePath = @FilePath", AppState.m_DbConnection);
 
             cmd.Parameters.Add("@FilePath", SqlDbType.Char, 265).Value = m_FilePath;
-            cmd.Parameters.Add("@Name", SqlDbType.Char, 80).Value = (object?)m_Name ?? DBNull.Value; ;
+            cmd.Parameters.Add("@Name", SqlDbType.Char, 80).Value = (object?)m_Name ?? DBNull.Value;
             cmd.Parameters.Add("@Language", SqlDbType.Char, 20).Value = (object?)m_Language ?? DBNull.Value;
             cmd.Parameters.Add("@Description", SqlDbType.NVarChar, -1).Value = (object?)m_Description ?? DBNull.Value;
             cmd.Parameters.Add("@DocData", SqlDbType.VarBinary, m_DocData?.Length ?? -1).Value = (object?)m_DocData ?? DBNull.Value;
