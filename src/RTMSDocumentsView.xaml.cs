@@ -392,13 +392,13 @@ namespace RtmsTemplateMgr
 
         public void UpdateGrid()
         {
-            TmplGrid.Items.Refresh();
+            DocGrid.Items.Refresh();
             // List<T> raises no change notifications, so the grid is detached and rebound to pick
             // up added rows and the m_Visible values recomputed in between.
-            TmplGrid.ItemsSource = "";
+            DocGrid.ItemsSource = "";
             UpdateRowFilters();
-            TmplGrid.Items.Refresh();
-            TmplGrid.ItemsSource = m_DocTableRows;
+            DocGrid.Items.Refresh();
+            DocGrid.ItemsSource = m_DocTableRows;
         }
 
         private void SetStatus(string s)
